@@ -9,6 +9,9 @@ using LabFusion.UI.Popups;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(FusionTeams.TeamMod), "Fusion Teams", "1.0.0", "Fusion Teams developers")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace FusionTeams;
 
 public sealed class TeamMod : MelonMod
