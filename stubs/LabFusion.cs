@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using LabFusion.Entities;
 using LabFusion.Player;
 using UnityEngine;
 
@@ -98,7 +99,7 @@ namespace LabFusion.Network
     {
         // Not inlined, so that every caller goes through a Harmony patch, as in the game.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static bool CanAttack(LabFusion.Entities.NetworkPlayer player) => true;
+        public static bool CanAttack(NetworkPlayer player) => true;
     }
 
     public sealed class ReceivedMessage
