@@ -8,12 +8,11 @@ using LabFusion.Entities;
 using LabFusion.Network;
 using LabFusion.Player;
 using MelonLoader;
-using UnityEngine;
 
 MelonMod mod = MelonMod.Create(Assembly.Load("FusionTeams"));
 mod.OnInitializeMelon();
 Page.Root = new("BoneMenu");
-Wait(0);
+mod.RunFrames(0);
 
 for (string line; (line = Console.ReadLine()) != null;)
 {
@@ -24,7 +23,7 @@ for (string line; (line = Console.ReadLine()) != null;)
             Page.Root.Pages.Find(page => page.Name == "Fusion Teams").Elements[int.Parse(number)].Press();
             break;
         case ["wait", string seconds]:
-            Wait(float.Parse(seconds, CultureInfo.InvariantCulture));
+            mod.RunFrames(float.Parse(seconds, CultureInfo.InvariantCulture));
             break;
         case ["join"]:
             LocalPlayer.Metadata.IsValid = true;
@@ -49,16 +48,4 @@ for (string line; (line = Console.ReadLine()) != null;)
             Console.WriteLine("Events: press N | wait S | join | player ID Red|Blue|None | attack ID | hit ID | show");
             break;
     }
-}
-
-// Frames at most 0.25 s apart, moving the engine clock on.
-void Wait(float seconds)
-{
-    do
-    {
-        float step = Math.Min(seconds, 0.25f);
-        Time.unscaledTime += step;
-        seconds -= step;
-        mod.OnUpdate();
-    } while (seconds > 0);
 }

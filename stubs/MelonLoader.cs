@@ -2,6 +2,7 @@
 // and the loader's step that finds and creates the mod of an assembly.
 using System;
 using System.Reflection;
+using UnityEngine;
 
 namespace MelonLoader;
 
@@ -36,6 +37,18 @@ public abstract class MelonMod
         MelonMod mod = (MelonMod)Activator.CreateInstance(info.SystemType);
         mod.LoggerInstance = new(info.Name);
         return mod;
+    }
+
+    // The host's frames for the given time: at most 0.25 s apart, each moving the engine clock on and calling OnUpdate.
+    public void RunFrames(float seconds)
+    {
+        do
+        {
+            float step = Math.Min(seconds, 0.25f);
+            Time.unscaledTime += step;
+            seconds -= step;
+            OnUpdate();
+        } while (seconds > 0);
     }
 }
 

@@ -42,16 +42,7 @@ public sealed class TeamTests
 
     private FunctionElement[] Buttons => Page.Root.Pages.Single(page => page.Name == "Fusion Teams").Elements.ToArray();
 
-    private void Wait(float seconds)
-    {
-        do
-        {
-            float step = Math.Min(seconds, 0.25f);
-            Time.unscaledTime += step;
-            seconds -= step;
-            _mod.OnUpdate();
-        } while (seconds > 0);
-    }
+    private void Wait(float seconds) => _mod.RunFrames(seconds);
 
     private static string LocalTeam() => LocalPlayer.Metadata.Metadata.TryGetMetadata(Key, out string team) ? team : null;
 
