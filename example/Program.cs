@@ -13,6 +13,7 @@ MelonMod mod = MelonMod.Create(Assembly.Load("FusionTeams"));
 mod.OnInitializeMelon();
 Page.Root = new("BoneMenu");
 mod.RunFrames(0);
+Page teams = Page.Root.Pages.Find(page => page.Name == "Fusion Teams");
 
 for (string line; (line = Console.ReadLine()) != null;)
 {
@@ -20,7 +21,7 @@ for (string line; (line = Console.ReadLine()) != null;)
     switch (line.Split(' ', StringSplitOptions.RemoveEmptyEntries))
     {
         case ["press", string number]:
-            Page.Root.Pages.Find(page => page.Name == "Fusion Teams").Elements[int.Parse(number)].Press();
+            teams.Elements[int.Parse(number)].Press();
             break;
         case ["wait", string seconds]:
             mod.RunFrames(float.Parse(seconds, CultureInfo.InvariantCulture));
@@ -39,7 +40,7 @@ for (string line; (line = Console.ReadLine()) != null;)
             Console.WriteLine("Hits taken: " + LocalPlayer.HitsTaken);
             break;
         case ["show"]:
-            foreach (FunctionElement button in Page.Root.Pages.Find(page => page.Name == "Fusion Teams").Elements)
+            foreach (FunctionElement button in teams.Elements)
                 Console.WriteLine("Button: " + button.ElementName);
             foreach (NetworkPlayer player in NetworkPlayer.Players)
                 Console.WriteLine("Player " + player.PlayerID.SmallID + " nametag: " + player.Nametag.Color);
