@@ -165,8 +165,7 @@ public sealed class TeamMod : MelonMod
 
     private void ShowTeamChangeLock()
     {
-        float remaining = _teamChangeLockedUntil - Time.unscaledTime;
-        int seconds = Mathf.CeilToInt(remaining);
+        int seconds = Mathf.CeilToInt(_teamChangeLockedUntil - Time.unscaledTime);
         if (seconds < 1)
             seconds = 1;
 
@@ -216,8 +215,7 @@ public sealed class TeamMod : MelonMod
                 if (nametagMono == null)
                     continue;
 
-                object previousColorValue = NameTagColorProperty.GetValue(nametagMono, null);
-                if (previousColorValue is not Color previousColor)
+                if (NameTagColorProperty.GetValue(nametagMono, null) is not Color previousColor)
                     continue;
 
                 byte playerId = networkPlayer.PlayerID.SmallID;
