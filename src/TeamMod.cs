@@ -17,7 +17,7 @@ namespace FusionTeams;
 public sealed class TeamMod : MelonMod
 {
     private static readonly FieldInfo NameTagField = typeof(NetworkPlayer).GetField("_nametag", BindingFlags.Instance | BindingFlags.NonPublic);
-    private static readonly PropertyInfo NameTagColorProperty = NameTagField == null ? null : NameTagField.FieldType.GetProperty("Color", BindingFlags.Instance | BindingFlags.Public);
+    private static readonly PropertyInfo NameTagColorProperty = NameTagField?.FieldType.GetProperty("Color", BindingFlags.Instance | BindingFlags.Public);
 
     private const float TeamChangeLockDuration = 40.0f;
 
